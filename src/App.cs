@@ -20,7 +20,7 @@ public partial class App : Application
 
         if (!CommandLine.TryParse(e.Args, out var options, out var error))
         {
-            MessageBox.Show(error + "\n\n" + CommandLine.Usage,
+            MessageBox.Show(error + "\n\n" + CommandLine.HelpText,
                 "TimeToStart", MessageBoxButton.OK, MessageBoxImage.Warning);
             // Exit code 2 marks a command-line error, distinct from the install worker's 1.
             Shutdown(2);
@@ -29,7 +29,7 @@ public partial class App : Application
 
         if (options.ShowHelp)
         {
-            MessageBox.Show(CommandLine.Usage, "TimeToStart – command line",
+            MessageBox.Show(CommandLine.HelpText, "TimeToStart – command line",
                 MessageBoxButton.OK, MessageBoxImage.Information);
             Shutdown();
             return;
@@ -96,7 +96,7 @@ public partial class App : Application
         // handling them.
         _instance.StartListening();
 
-        _controller.HandleCommand(options, fromStartup: true);
+        _controller.HandleCommand(options, firstLaunch: true);
     }
 
     /// <summary>A portable copy that has never been installed.</summary>

@@ -18,6 +18,9 @@ public sealed class AppController : IDisposable
 {
     private const string FreeOvertimeColor = "#FF6B6B";
 
+    /// <summary>Where the running session is: counting down, showing the end message, or past zero.</summary>
+    private enum Phase { Idle, CountingDown, Message, Overtime }
+
     private readonly SettingsStore _store = new();
     private readonly Countdown _countdown = new();
     /// <summary>
@@ -866,7 +869,7 @@ public sealed class AppController : IDisposable
             else if (o.Until is not null)
             {
                 if (TimeMath.TryParseClock(o.Until, DateTime.Now, out var target))
-                    Start(new StartRequest(TimingMode.Until, null, target, caption, preset));
+                    Start(new StartRequest(TimingMode.ClockTime, null, target, caption, preset));
                 else ShowError($"\"{o.Until}\" isn't a time of day TimeToStart understands.");
             }
             else if (preset is not null)

@@ -248,3 +248,30 @@ public sealed class DisplaySettings : ObservableObject
     private string _overtimeColor = "#FF6B6B";
     private bool _playSound;
 }
+
+public enum DriftMode { Off, Straight, Curvy }
+
+/// <summary>What happens when the countdown reaches zero.</summary>
+public enum EndAction { ShowMessage, CountUp, CloseClock }
+
+public enum CaptionPosition { Above, Below }
+
+/// <summary>Whether a countdown runs to a time of day or for a number of minutes.</summary>
+public enum TimingMode { ClockTime, Minutes }
+
+public enum HotkeyAction { NewCountdown, AddMinute, SubtractMinute, TogglePause, ToggleClock, ToggleClickThrough, ToggleDrift }
+
+/// <summary>A saved countdown, started from the New countdown window, the tray or --preset.</summary>
+public sealed class Preset
+{
+    public string Name { get; set; } = "";
+    public TimingMode Mode { get; set; }
+    public double Minutes { get; set; }
+
+    /// <summary>The time of day as it was typed, resolved against the clock when the preset starts.</summary>
+    public string ClockTime { get; set; } = "";
+    public string Caption { get; set; } = "";
+
+    /// <summary>The look this preset brings, or null when it keeps the current one.</summary>
+    public DisplaySettings? Display { get; set; }
+}

@@ -17,6 +17,9 @@ using Screen = System.Windows.Forms.Screen;
 
 namespace TimeToStart.Views;
 
+/// <summary>The clock toolbar's buttons.</summary>
+public enum ClockAction { SubtractMinute, AddMinute, TogglePause, Settings, EditCaption, Stop }
+
 /// <summary>
 /// The clock window: a borderless, always-on-top window showing a large outlined clock.
 /// Resize the text by dragging any edge (rounded to a tenth of a percent).
