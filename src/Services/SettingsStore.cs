@@ -17,7 +17,8 @@ public sealed class SettingsStore
     public static string AppDataFolder =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TimeToStart");
 
-    public string FilePath { get; } = Path.Combine(AppDataFolder, "settings.json");
+    /// <summary>Settable so the tests work on a file of their own and never on the user's.</summary>
+    public string FilePath { get; init; } = Path.Combine(AppDataFolder, "settings.json");
 
     /// <summary>A missing file gives defaults; an unreadable one gives defaults and a log entry.</summary>
     public AppSettings Load()

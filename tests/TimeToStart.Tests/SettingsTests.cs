@@ -7,18 +7,15 @@ namespace TimeToStart.Tests;
 
 public class SettingsTests
 {
-    public SettingsTests()
+    private readonly SettingsStore _store = new()
     {
-        // The store writes under the user's application data; here that is a folder of the test's own.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-            Directory.CreateTempSubdirectory("tts-settings-").FullName);
-    }
+        FilePath = Path.Combine(Directory.CreateTempSubdirectory("tts-settings-").FullName, "settings.json"),
+    };
 
     [Fact]
     public void SavesAndLoadsBackPresetsHotkeysAndDisplay()
     {
-        var store = new SettingsStore();
-        var settings = store.Load();
+        var settings = _store.Load();
         settings.Presets.Add(new Preset
         {
             Name = "Sunday service", Mode = TimingMode.ClockTime, ClockTime = "10:30", Caption = "Starting soon",
@@ -27,10 +24,10 @@ public class SettingsTests
         settings.Hotkeys[HotkeyAction.TogglePause] = "Ctrl+Shift+F9";
         settings.Display.EndAction = EndAction.CountUp;
         settings.Display.CaptionPosition = CaptionPosition.Below;
-        store.Save(settings);
+        _store.Save(settings);
 
-        Assert.Contains("\"CountUp\"", File.ReadAllText(store.FilePath));
-        var loaded = new SettingsStore().Load();
+        Assert.Contains("\"CountUp\"", File.ReadAllText(_store.FilePath));
+        var loaded = new SettingsStore { FilePath = _store.FilePath }.Load();
         var preset = Assert.Single(loaded.Presets);
         Assert.Equal("10:30", preset.ClockTime);
         Assert.Equal(TimingMode.ClockTime, preset.Mode);
@@ -44,9 +41,7 @@ public class SettingsTests
     [Fact]
     public void LoadRepairsNullsAndOutOfRangeValues()
     {
-        var store = new SettingsStore();
-        Directory.CreateDirectory(SettingsStore.AppDataFolder);
-        File.WriteAllText(store.FilePath, JsonSerializer.Serialize(new
+        File.WriteAllText(_store.FilePath, JsonSerializer.Serialize(new
         {
             Display = new { SizePercent = 80, Opacity = 0, DriftSpeed = 50, MessageSeconds = -5, EndMessage = (string?)null },
             Presets = (object?)null,
@@ -56,7 +51,7 @@ public class SettingsTests
             StreamingBackground = " ",
         }));
 
-        var s = store.Load();
+        var s = _store.Load();
         Assert.Equal(60, s.Display.SizePercent);
         Assert.Equal(0.1, s.Display.Opacity);
         Assert.Equal(10, s.Display.DriftSpeed);
@@ -73,11 +68,9 @@ public class SettingsTests
     [Fact]
     public void AnUnreadableFileGivesDefaultsAndALogEntry()
     {
-        var store = new SettingsStore();
-        Directory.CreateDirectory(SettingsStore.AppDataFolder);
-        File.WriteAllText(store.FilePath, "{ not json");
+        File.WriteAllText(_store.FilePath, "{ not json");
 
-        var s = store.Load();
+        var s = _store.Load();
         Assert.Equal(15, s.Display.SizePercent);
         Assert.Contains("Loading settings", File.ReadAllText(ErrorLog.FilePath));
     }
