@@ -88,10 +88,12 @@ public sealed class HotkeyService : IDisposable
         string name = parts[^1];
         if (name.Length == 0 || !name.All(char.IsAsciiLetterOrDigit) || !Enum.TryParse(name, true, out key))
             return false;
-        bool isModifier = key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
-            or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin or Key.System;
-        return !isModifier && KeyInterop.VirtualKeyFromKey(key) != 0;
+        return !IsModifier(key) && KeyInterop.VirtualKeyFromKey(key) != 0;
     }
+
+    /// <summary>A modifier key, which can't be a combo's key on its own.</summary>
+    public static bool IsModifier(Key key) => key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
+        or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin or Key.System;
 
     /// <summary>Writes a combo in the form TryParse reads, for example "Ctrl+Alt+Up".</summary>
     public static string Format(ModifierKeys modifiers, Key key)

@@ -184,9 +184,7 @@ public partial class SettingsWindow : Window
         if (key is Key.Delete or Key.Back) combo = "";
         // A modifier on its own waits for the rest of the combo; a key with none keeps its
         // ordinary meaning, so Tab and F1 still work here.
-        else if (modifiers == ModifierKeys.None
-                 || key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
-                        or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin) return;
+        else if (modifiers == ModifierKeys.None || HotkeyService.IsModifier(key)) return;
         else combo = HotkeyService.Format(modifiers, key);
 
         e.Handled = true;
