@@ -97,7 +97,7 @@ public sealed class LicenseService
         if (!server.Ok) return new(false, server.Message, server);
         if (!TryStore(server.License, normalized))
             return new(false, "The license server's answer couldn't be verified, so nothing was activated.", server);
-        return new(true, $"{_product.AppName} is activated on this PC. Thank you!", server);
+        return new(true, Activated, server);
     }
 
     /// <summary>
@@ -110,19 +110,14 @@ public sealed class LicenseService
         var server = await _client.DeactivateAsync(normalized, aid, aid is null ? _machine : null);
         if (!server.Ok) return new(false, server.Message, server);
         if (aid is not null) return new(true, "That activation was removed.", server);
-        _settings.License = "";
-        _settings.LicenseKey = "";
-        _settings.LastLicenseCheck = null;
-        _licensed = false;
-        _save();
-        Changed?.Invoke();
+        Forget("", null);
         return new(true, "This PC's activation was removed.", server);
     }
 
     /// <summary>Stores a license text from the offline activation page when it is valid for this PC.</summary>
     public ActivationResult ActivateOffline(string licenseText) =>
         TryStore(licenseText?.Trim(), null)
-            ? new(true, $"{_product.AppName} is activated on this PC. Thank you!", null)
+            ? new(true, Activated, null)
             : new(false, "This license text isn't valid for this PC. Check that it was made for this PC's machine code and copied whole.", null);
 
     /// <summary>
@@ -143,11 +138,7 @@ public sealed class LicenseService
             return;
         }
         // The key stays, so it can be activated again from Settings without typing it.
-        _settings.License = "";
-        _settings.LastLicenseCheck = DateTime.UtcNow;
-        _licensed = false;
-        _save();
-        Changed?.Invoke();
+        Forget(key, DateTime.UtcNow);
     }
 
     /// <summary>
@@ -181,6 +172,8 @@ public sealed class LicenseService
         }
     }
 
+    private string Activated => $"{_product.AppName} is activated on this PC. Thank you!";
+
     private ActivationResult WrongForm() =>
         new(false, $"That isn't a license key. A key looks like {_product.KeyPrefix}-XXXXX-XXXXX-XXXXX-XXXXX.", null);
 
@@ -197,6 +190,17 @@ public sealed class LicenseService
         _save();
         Changed?.Invoke();
         return true;
+    }
+
+    /// <summary>Clears the stored license and sets the stored key and check date to these.</summary>
+    private void Forget(string key, DateTime? checkedUtc)
+    {
+        _settings.License = "";
+        _settings.LicenseKey = key;
+        _settings.LastLicenseCheck = checkedUtc;
+        _licensed = false;
+        _save();
+        Changed?.Invoke();
     }
 
     private sealed record LicensePayload(string? Product, string? Key, string? M1, string? M2);
