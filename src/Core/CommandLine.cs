@@ -83,8 +83,8 @@ public static class CommandLine
             {
                 string? v = inlineValue;
                 // Unlike Value(), this leaves a following option alone, so "--click-through
-                // --pause" reads as on and still sees --pause.
-                if (v is null && i + 1 < args.Count && !args[i + 1].StartsWith('-'))
+                // --pause" or "/pause" reads as on and still sees the pause.
+                if (v is null && i + 1 < args.Count && !args[i + 1].StartsWith('-') && !args[i + 1].StartsWith('/'))
                     v = args[++i];
                 if (v is null) return true; // bare "--click-through" means on
                 // Anything not recognised as on or off yields null, which the caller reports as an

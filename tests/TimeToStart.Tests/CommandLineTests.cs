@@ -40,6 +40,10 @@ public class CommandLineTests
         Assert.True(CommandLine.TryParse(["--click-through", "--pause"], out var o, out _));
         Assert.True(o.ClickThrough);
         Assert.True(o.Pause);
+
+        Assert.True(CommandLine.TryParse(["--streaming", "/hide"], out o, out _));
+        Assert.True(o.Streaming);
+        Assert.True(o.Hide);
     }
 
     [Theory]
