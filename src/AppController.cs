@@ -789,7 +789,7 @@ public sealed class AppController : IDisposable
             // An activation is handled on its own, and any other options on the same command line
             // are ignored. The call is not awaited, so the command returns before the server has
             // answered.
-            ActivateFromCommandLineAsync(o.ActivateKey);
+            _ = ActivateFromCommandLineAsync(o.ActivateKey);
             return;
         }
 
@@ -814,36 +814,7 @@ public sealed class AppController : IDisposable
 
         if (o.ShowHelp)
         {
-            MessageBox.Show(
-                "TimeToStart.exe [options]\n\n" +
-                "Start a countdown\n" +
-                "  -m, --minutes <value>    Count down for: 5, 2.5, 4:30 (m:ss), 1:15:00, 90s\n" +
-                "  -u, --until <time>       Count down to a time of day: 10:30, 7:15pm, 19:15\n" +
-                "  -c, --caption <text>     Caption shown with the clock (\"\" for none)\n" +
-                "  -p, --preset <name>      Start a saved preset (other options override it)\n\n" +
-                "Control a running countdown\n" +
-                "      --add <minutes>      Add minutes (use a minus sign to subtract)\n" +
-                "      --pause, --resume, --toggle-pause\n" +
-                "      --show, --hide       Show or hide the clock without stopping it\n" +
-                "      --stop               Stop the countdown\n" +
-                "      --quit               Exit TimeToStart\n\n" +
-                "Display\n" +
-                "      --monitor <n>        Move the clock to screen n (numbered left to right)\n" +
-                "      --drift <mode>       off, straight or curvy\n" +
-                "      --click-through <on|off>\n" +
-                "      --streaming <on|off> Streaming mode for OBS window capture\n\n" +
-                "Windows\n" +
-                "      --new                Open the New countdown window\n" +
-                "      --settings           Open Settings\n" +
-                "  -h, --help               Show this help\n\n" +
-                "License\n" +
-                "      --activate <key>     Activate a license key on this PC\n\n" +
-                "Installation\n" +
-                "      --install            Install or update TimeToStart on this PC\n" +
-                "      --uninstall          Remove it (add --quiet to skip questions)\n\n" +
-                "When TimeToStart is already running, these commands go to the running copy.\n\n" +
-                "Example:\n  TimeToStart.exe --minutes 5 --caption \"Service starts in\"",
-                "TimeToStart – command line");
+            MessageBox.Show(CommandLine.HelpText, "TimeToStart – command line");
         }
 
         // Starting a countdown (replaces whatever is running).
@@ -1020,7 +991,7 @@ public sealed class AppController : IDisposable
         if (!IsUnlocked)
             menu.Items.Add(Item("Unlock TimeToStart…", () => ShowSettings("license")));
         menu.Items.Add(Item("Settings…", () => ShowSettings()));
-        menu.Items.Add(Item("Help", () => Help.Open("")));
+        menu.Items.Add(Item("Help", () => Help.Open(Help.QuickStart)));
         menu.Items.Add(Item("Exit", Exit));
     }
 
