@@ -34,7 +34,7 @@ public static class Help
             // error is recorded.
             ErrorLog.Write("Opening the user manual", ex);
             System.Windows.MessageBox.Show(
-                "The user manual is at https://www.pridavel.com/timetostart/manual/", "TimeToStart");
+                "The user manual is at " + ManualBase, "TimeToStart");
         }
     }
 }
