@@ -22,7 +22,7 @@ public static class Installer
     // Names the temp copy an uninstall worker runs from, so that copy can recognise itself.
     private const string TempCopyPrefix = AppName + "-uninstall-";
     // ERROR_CANCELLED, which Windows reports when the elevation prompt is declined.
-    private const int ElevationDeclined = 1223;
+    public const int ElevationDeclined = 1223;
 
     private static string RunningExePath =>
         Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppName + ".exe");

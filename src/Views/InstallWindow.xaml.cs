@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TimeToStart.Services;
-using InstallerIO = TimeToStart.Services.Installer;
 
 namespace TimeToStart.Views;
 
@@ -32,7 +31,7 @@ public partial class InstallWindow : Window
     /// </summary>
     private enum Mode { Fresh, Upgrade, AlreadyInstalled }
 
-    private readonly InstallerIO.InstalledInfo? _installed;
+    private readonly Installer.InstalledInfo? _installed;
     private readonly Mode _mode;
     private bool _busy;
 
@@ -43,9 +42,9 @@ public partial class InstallWindow : Window
     public InstallWindow()
     {
         InitializeComponent();
-        _installed = InstallerIO.FindInstalled();
-        var current = InstallerIO.CurrentVersion;
-        VersionText.Text = "Version " + InstallerIO.FormatVersion(current);
+        _installed = Installer.FindInstalled();
+        var current = Installer.CurrentVersion;
+        VersionText.Text = "Version " + Installer.FormatVersion(current);
 
         if (_installed is null)
         {
@@ -60,13 +59,13 @@ public partial class InstallWindow : Window
         {
             _mode = Mode.Upgrade;
             HeaderText.Text = "Update TimeToStart";
-            BodyText.Text = $"Version {InstallerIO.FormatVersion(_installed.Version)} is installed on this PC. "
-                          + $"Replace it with version {InstallerIO.FormatVersion(current)}? Your settings and presets are kept.";
+            BodyText.Text = $"Version {Installer.FormatVersion(_installed.Version)} is installed on this PC. "
+                          + $"Replace it with version {Installer.FormatVersion(current)}? Your settings and presets are kept.";
             // An upgrade reuses the installed scope, so the scope choice is hidden and the
             // checkbox margin is dropped to fill the gap.
             ScopePanel.Visibility = Visibility.Collapsed;        // stays wherever it's installed
             DesktopCheck.Margin = new Thickness(0);
-            DesktopCheck.IsChecked = InstallerIO.HasDesktopShortcut(_installed.Scope);
+            DesktopCheck.IsChecked = Installer.HasDesktopShortcut(_installed.Scope);
             PrimaryButton.Content = "Update";
             SecondaryButton.Content = "Run without updating";
         }
@@ -75,7 +74,7 @@ public partial class InstallWindow : Window
             _mode = Mode.AlreadyInstalled;
             HeaderText.Text = "TimeToStart is installed";
             BodyText.Text = _installed.Version > current
-                ? $"A newer version ({InstallerIO.FormatVersion(_installed.Version)}) is already installed on this PC."
+                ? $"A newer version ({Installer.FormatVersion(_installed.Version)}) is already installed on this PC."
                 : "This version is already installed on this PC.";
             // There is nothing to install in this mode, so the options and "don't ask again" are
             // hidden.
@@ -135,15 +134,15 @@ public partial class InstallWindow : Window
 
             if (scope == InstallScope.User)
             {
-                await Task.Run(() => InstallerIO.Install(InstallScope.User, desktop));
+                await Task.Run(() => Installer.Install(InstallScope.User, desktop));
             }
             else
             {
                 // A machine-wide install needs a separate elevated process, and its exit code is
                 // the only result that comes back.
-                var exit = await InstallerIO.RunElevatedAsync(
-                    InstallerIO.InstallWorkerArgs(InstallScope.Machine, desktop));
-                if (exit == -1223)   // the permission prompt was cancelled
+                var exit = await Installer.RunElevatedAsync(
+                    Installer.InstallWorkerArgs(InstallScope.Machine, desktop));
+                if (exit == -Installer.ElevationDeclined)   // the permission prompt was cancelled
                 {
                     SetBusy(false, "Windows permission was declined. Choose “Just for me” to install without it.", error: true);
                     // Switching to the per-user option lets the next click install without a
@@ -159,13 +158,13 @@ public partial class InstallWindow : Window
 
                 // A stray per-user copy would make the next launch ask about *that* install
                 // instead of showing the real state.
-                var other = InstallerIO.FindInstalled();
+                var other = Installer.FindInstalled();
                 // Runs only when the lookup now reports the machine install and a per-user exe is
                 // still on disk.
                 if (other is not null && other.Scope == InstallScope.Machine
-                    && File.Exists(InstallerIO.ExePathFor(InstallScope.User)))
+                    && File.Exists(Installer.ExePathFor(InstallScope.User)))
                 {
-                    await Task.Run(() => InstallerIO.Uninstall(InstallScope.User));
+                    await Task.Run(() => Installer.Uninstall(InstallScope.User));
                 }
             }
         }
@@ -183,7 +182,7 @@ public partial class InstallWindow : Window
         _busy = false;
         Choice = InstallChoice.LaunchInstalled;
         // Launch from the scope just installed, not from the path this copy was started from.
-        LaunchPath = InstallerIO.ExePathFor(scope);
+        LaunchPath = Installer.ExePathFor(scope);
         Close();
     }
 
