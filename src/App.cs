@@ -158,7 +158,7 @@ public partial class App : Application
     }
 
     /// <summary>Runs elevated; does the per-machine work the installer needs.</summary>
-    private static int RunInstallWorker(TimeToStart.Services.InstallScope scope, bool desktop)
+    private static int RunInstallWorker(InstallScope scope, bool desktop)
     {
         try
         {
@@ -176,7 +176,7 @@ public partial class App : Application
     /// executable has to be deleted from outside the process running out of it.</summary>
     private static void StartUninstall(bool quiet)
     {
-        var installed = TimeToStart.Services.Installer.FindInstalled();
+        var installed = Installer.FindInstalled();
         if (installed is null)
         {
             if (!quiet)
@@ -206,7 +206,7 @@ public partial class App : Application
 
         // A false result means the elevated worker did not start, for example when the elevation
         // prompt is refused.
-        if (!TimeToStart.Services.Installer.StartUninstallWorker(installed.Scope, quiet))
+        if (!Installer.StartUninstallWorker(installed.Scope, quiet))
         {
             if (!quiet)
                 MessageBox.Show("Uninstall was cancelled.", "Uninstall TimeToStart");
@@ -224,7 +224,7 @@ public partial class App : Application
 
     /// <param name="parentPid">The copy that asked for the uninstall; we wait for it to close
     /// before deleting its files.</param>
-    private static void RunUninstallWorker(TimeToStart.Services.InstallScope scope, int? parentPid,
+    private static void RunUninstallWorker(InstallScope scope, int? parentPid,
         bool quiet)
     {
         try
@@ -233,11 +233,11 @@ public partial class App : Application
             {
                 // Files can't be deleted while the parent still runs from them; the wait is capped
                 // at 15 seconds, and an ArgumentException means that process has already exited.
-                try { System.Diagnostics.Process.GetProcessById(pid).WaitForExit(15000); }
+                try { Process.GetProcessById(pid).WaitForExit(15000); }
                 catch (ArgumentException) { /* already gone */ }
             }
 
-            TimeToStart.Services.Installer.Uninstall(scope);
+            Installer.Uninstall(scope);
 
             if (!quiet)
                 MessageBox.Show("TimeToStart has been removed from this PC.",
@@ -254,7 +254,7 @@ public partial class App : Application
         finally
         {
             // Runs even when removal fails, so the worker's own copy never stays behind.
-            TimeToStart.Services.Installer.DeleteSelfAfterExit();
+            Installer.DeleteSelfAfterExit();
         }
     }
 
