@@ -516,9 +516,9 @@ public partial class CountdownWindow : Window
         double dpiX = VisualTreeHelper.GetDpi(this).DpiScaleX;
         // The width change is split evenly to both sides and converted from DIP to pixels.
         // Example: growing by 40 DIP at scale 1.25 moves the left edge 25 px left.
-        int newX = (int)Math.Round((e.NewSize.Width - e.PreviousSize.Width) * dpiX / 2);
-        if (newX == 0 || !TryGetPixelRect(out var rect)) return;
-        MoveToPixel(rect.Left - newX, rect.Top);
+        int shift = (int)Math.Round((e.NewSize.Width - e.PreviousSize.Width) * dpiX / 2);
+        if (shift == 0 || !TryGetPixelRect(out var rect)) return;
+        MoveToPixel(rect.Left - shift, rect.Top);
     }
 
     /// <summary>Detect a screen change that fires no size change (same pixel size).</summary>
@@ -594,7 +594,7 @@ public partial class CountdownWindow : Window
     void Caption_Click(object sender, RoutedEventArgs e) => ToolbarAction?.Invoke(ClockAction.EditCaption);
     void Stop_Click(object sender, RoutedEventArgs e) => ToolbarAction?.Invoke(ClockAction.Stop);
 
-    public void Hide()
+    public new void Hide()
     {
         HideControls();
         base.Hide();
