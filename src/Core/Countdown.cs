@@ -18,7 +18,7 @@ public sealed class Countdown
         IsRunning ? (IsPaused ? _pausedRemaining : _endUtc - DateTime.UtcNow) : TimeSpan.Zero;
 
     /// <summary>The end point in local time for the “Ends at …” readout.</summary>
-    public DateTime EndLocal => (IsPaused ? DateTime.Now + _pausedRemaining : _endUtc.ToLocalTime());
+    public DateTime EndLocal => IsPaused ? DateTime.Now + _pausedRemaining : _endUtc.ToLocalTime();
 
     /// <summary>
     /// Any earlier pause or end time is discarded.
