@@ -20,12 +20,12 @@ public sealed class CommandOptions
     public string? Caption { get; set; }
 
     /// <summary>
-    /// One of the built-in message presets, by key.
+    /// A saved preset, by name.
     /// </summary>
     public string? Preset { get; set; }
 
     /// <summary>
-    /// The display to use for this countdown: 0-based.
+    /// The screen to move the clock to, numbered from 1 as on the command line.
     /// </summary>
     public int? Monitor { get; set; }
 
@@ -47,7 +47,7 @@ public sealed class CommandOptions
     public bool OpenSettings { get; set; }
 
     /// <summary>
-    /// Open the settings window with a blank countdown.
+    /// Open the New countdown window.
     /// </summary>
     public bool OpenNew { get; set; }
 
@@ -66,14 +66,14 @@ public sealed class CommandOptions
     public bool Quiet { get; set; }
 
     /// <summary>
-    /// Install the update worker for the given scope.
+    /// Run as the elevated worker that installs this copy for the given scope.
     /// </summary>
     public InstallScope? InstallWorker { get; set; }
 
     public bool NoDesktop { get; set; }
 
     /// <summary>
-    /// Remove that worker — a step separate from removing the program itself.
+    /// Run as the worker that removes the copy installed for the given scope.
     /// </summary>
     public InstallScope? UninstallWorker { get; set; }
 
